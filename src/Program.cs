@@ -1808,4 +1808,38 @@ namespace SolraDor
             catch { }
         }
     }
+
+    /// <summary>
+    /// Entry point. One instance per user session: a second launch signals ShowWindowEvent, on
+    /// which the running MainForm brings its window back, and exits.
+    /// </summary>
+    public static class Program
+    {
+        private const string MUTEX_NAME = "SolraDor.SingleInstance";
+        private const string SHOW_EVENT_NAME = "SolraDor.ShowWindow";
+
+        public static System.Threading.EventWaitHandle ShowWindowEvent { get; private set; }
+
+        [STAThread]
+        public static void Main()
+        {
+            bool createdNew;
+            using (System.Threading.Mutex mutex = new System.Threading.Mutex(true, MUTEX_NAME, out createdNew))
+            {
+                if (!createdNew)
+                {
+                    try
+                    {
+                        using (System.Threading.EventWaitHandle running = System.Threading.EventWaitHandle.OpenExisting(SHOW_EVENT_NAME)) running.Set();
+                    }
+                    catch { }
+                    return;
+                }
+                ShowWindowEvent = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, SHOW_EVENT_NAME);
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                Application.Run(new MainForm());
+            }
+        }
+    }
 }
