@@ -11,7 +11,7 @@ state="$root/.state"
 mkdir -p "$state"
 
 need=()
-for cmd in mono:mono-complete Xvfb:xvfb xdpyinfo:x11-utils xdotool:xdotool openssl:openssl gcc:gcc curl:curl; do
+for cmd in mono:mono-complete Xvfb:xvfb openbox:openbox xdpyinfo:x11-utils xdotool:xdotool openssl:openssl gcc:gcc curl:curl; do
   command -v "${cmd%%:*}" >/dev/null || need+=("${cmd#*:}")
 done
 [ -f /usr/lib/mono/4.5/System.Windows.Forms.dll ] || need+=(mono-complete)

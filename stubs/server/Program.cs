@@ -8,7 +8,8 @@
 //   /api/dns?name=            the name resolved on this machine, answered as DNS JSON
 //   /api/solrador-ping        each ping appended to data/pings.log
 //   /api/hz-tunnel?host=H&port=P   WebSocket relay: connects to H:P (443 by default) and carries the
-//                             bytes both ways in binary frames; 502 without upgrading when H:P fails
+//                             bytes both ways in binary frames; 502 without upgrading when H:P fails;
+//                             each request's H:P is appended to data/tunnel.log
 // Settings (environment): STUB_DATA_DIR (default: data beside this file), STUB_CERT (PFX),
 // STUB_URLS (default https://127.0.0.1:443).
 using System.Net;
@@ -85,6 +86,7 @@ app.Map("/api/hz-tunnel", async (HttpContext ctx) =>
     string host = ctx.Request.Query["host"];
     int port = int.TryParse(ctx.Request.Query["port"], out int p) ? p : 443;
     if (!ctx.WebSockets.IsWebSocketRequest || string.IsNullOrEmpty(host)) { ctx.Response.StatusCode = 400; return; }
+    lock (logLock) File.AppendAllText(Path.Combine(dataDir, "tunnel.log"), host + ":" + port + "\n");
     var target = new TcpClient { NoDelay = true };
     try
     {
