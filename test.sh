@@ -8,8 +8,10 @@ source "$(dirname "$0")/stubs/env.sh"
 for name in tunnel-target.example cdn-target.example; do
   grep -q "[[:space:]]$name\$" /etc/hosts || echo "127.0.0.1 $name" >> /etc/hosts
 done
-dotnet build -v q -nologo "$root/tests/SolraDor.Tests" >/dev/null
+dotnet build -v q -nologo "$root/tests/SolraDor.Tests"
 testhome="$root/.state/testhome"
 rm -rf "$testhome"
-mkdir -p "$testhome/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run"
+mkdir -p "$testhome/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run" "$testhome/work/drivers/etc"
+ln -s drivers/etc/hosts "$testhome/work/drivers\\etc\\hosts"
+export SOLRADOR_TEST_WORKDIR="$testhome/work"
 DOTNET_CLI_HOME="$HOME" HOME="$testhome" dotnet test --no-build "$root/tests/SolraDor.Tests" "$@"

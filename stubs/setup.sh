@@ -21,8 +21,8 @@ if [ ${#need[@]} -gt 0 ]; then
 fi
 
 "$root/stubs/win32/build.sh"
-dotnet build -v q -nologo "$root/stubs/server/StubServer.csproj" -o "$state/server" >/dev/null
-dotnet build -v q -nologo "$root/src/SolraDor.csproj" >/dev/null
+dotnet build -v q -nologo "$root/stubs/server/StubServer.csproj" -o "$state/server"
+dotnet build -v q -nologo "$root/src/SolraDor.csproj"
 
 if [ ! -f "$state/server.pfx" ]; then
   cd "$state"
@@ -46,5 +46,8 @@ done
 [ -d "$state/backend" ] || cp -r "$root/stubs/server/data" "$state/backend"
 
 mkdir -p "$HOME/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run"
+# SpecialFolder.System is "" under Mono, so the hosts fix opens drivers\etc\hosts in the working
+# directory; that name links to drivers/etc/hosts there (File.Exists misses the MONO_IOMAP form).
 mkdir -p "$root/run/drivers/etc"
 touch "$root/run/drivers/etc/hosts"
+[ -L "$root/run/drivers\\etc\\hosts" ] || ln -s drivers/etc/hosts "$root/run/drivers\\etc\\hosts"

@@ -18,8 +18,11 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using SolraDor;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("SolraDor.Tests.ExitLast", "SolraDor.Tests")]
 
 namespace SolraDor.Tests
 {
@@ -27,13 +30,13 @@ namespace SolraDor.Tests
     {
         private static Control marshal;
         private static Thread thread;
-        public static readonly string WorkDir = Path.Combine(Path.GetTempPath(), "solrador-tests-" + Environment.UserName);
+        public static readonly string WorkDir = Environment.GetEnvironmentVariable("SOLRADOR_TEST_WORKDIR");
 
         private static void Ensure()
         {
             if (thread != null && thread.IsAlive) return;
-            // The program's hosts fix writes drivers\etc\hosts under the working directory here.
-            Directory.CreateDirectory(Path.Combine(WorkDir, "drivers", "etc"));
+            // The program's hosts fix uses drivers\etc\hosts under the working directory here, a
+            // folder that test.sh lays out like the start command's run folder.
             File.WriteAllText(HostsPath, "127.0.0.1 localhost\n");
             Environment.CurrentDirectory = WorkDir;
             var ready = new ManualResetEventSlim();
@@ -212,5 +215,21 @@ namespace SolraDor.Tests
         }
 
         public void Dispose() { listener.Stop(); }
+    }
+
+    /// <summary>
+    /// Runs the tray Exit test last: Application.Exit ends the shared message loop for good.
+    /// </summary>
+    public class ExitLast : ITestCollectionOrderer, ITestCaseOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections)
+        {
+            return collections.OrderBy(c => c.DisplayName.EndsWith(".ConnectionTests"));
+        }
+
+        public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase
+        {
+            return testCases.OrderBy(t => t.TestMethod.Method.Name.Contains("Exit"));
+        }
     }
 }
