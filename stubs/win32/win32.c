@@ -94,50 +94,48 @@ static uint32_t wlen(const WCHAR *w)
     return n;
 }
 
-int InternetSetOption(void *hInternet, int32_t option, void *buffer, int32_t length)
+/* Writes the list's options into the kept state (set) or fills them from it (query). */
+static int per_conn_options(PER_CONN_OPTION_LIST *list, int set)
 {
-    (void)hInternet; (void)length;
-    if (option != OPTION_PER_CONNECTION) return 1;
-    PER_CONN_OPTION_LIST *list = buffer;
     if (!list || !list->pOptions) return 0;
     STATE s;
     state_load(&s);
     for (int i = 0; i < list->dwOptionCount; i++) {
         PER_CONN_OPTION *o = &list->pOptions[i];
-        if (o->dwOption == PER_CONN_FLAGS) { s.flags = o->Value.dwValue; continue; }
+        if (o->dwOption == PER_CONN_FLAGS) {
+            if (set) s.flags = o->Value.dwValue; else o->Value.dwValue = s.flags;
+            continue;
+        }
         int k = o->dwOption - 2;
         if (k < 0 || k >= STRING_OPTIONS) continue;
-        free(s.text[k]);
-        s.len[k] = wlen(o->Value.pszValue);
-        s.text[k] = calloc(s.len[k] + 1, sizeof(WCHAR));
-        if (s.len[k]) memcpy(s.text[k], o->Value.pszValue, s.len[k] * sizeof(WCHAR));
+        if (set) {
+            free(s.text[k]);
+            s.len[k] = wlen(o->Value.pszValue);
+            s.text[k] = calloc(s.len[k] + 1, sizeof(WCHAR));
+            if (s.len[k]) memcpy(s.text[k], o->Value.pszValue, s.len[k] * sizeof(WCHAR));
+        } else {
+            o->Value.pszValue = NULL;
+            if (s.len[k]) {
+                o->Value.pszValue = malloc((s.len[k] + 1) * sizeof(WCHAR));
+                memcpy(o->Value.pszValue, s.text[k], (s.len[k] + 1) * sizeof(WCHAR));
+            }
+        }
     }
-    int ok = state_save(&s);
+    int ok = set ? state_save(&s) : 1;
     state_free(&s);
     return ok;
+}
+
+int InternetSetOption(void *hInternet, int32_t option, void *buffer, int32_t length)
+{
+    (void)hInternet; (void)length;
+    return option == OPTION_PER_CONNECTION ? per_conn_options(buffer, 1) : 1;
 }
 
 int InternetQueryOption(void *hInternet, int32_t option, void *buffer, int32_t *length)
 {
     (void)hInternet; (void)length;
-    if (option != OPTION_PER_CONNECTION) return 0;
-    PER_CONN_OPTION_LIST *list = buffer;
-    if (!list || !list->pOptions) return 0;
-    STATE s;
-    state_load(&s);
-    for (int i = 0; i < list->dwOptionCount; i++) {
-        PER_CONN_OPTION *o = &list->pOptions[i];
-        if (o->dwOption == PER_CONN_FLAGS) { o->Value.dwValue = s.flags; continue; }
-        int k = o->dwOption - 2;
-        if (k < 0 || k >= STRING_OPTIONS) continue;
-        o->Value.pszValue = NULL;
-        if (s.len[k]) {
-            o->Value.pszValue = malloc((s.len[k] + 1) * sizeof(WCHAR));
-            memcpy(o->Value.pszValue, s.text[k], (s.len[k] + 1) * sizeof(WCHAR));
-        }
-    }
-    state_free(&s);
-    return 1;
+    return option == OPTION_PER_CONNECTION ? per_conn_options(buffer, 0) : 0;
 }
 
 void *GlobalFree(void *mem)
