@@ -26,15 +26,17 @@ dotnet build -v q -nologo "$root/src/SolraDor.csproj"
 
 if [ ! -f "$state/server.pfx" ]; then
   cd "$state"
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=SolraDor Local Test CA" \
+  # A subject of its own per CA, so that Mono's store (named by subject hash) keeps each one.
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=SolraDor Local Test CA $(date +%s%N)" \
     -keyout ca.key -out ca.crt 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=app-backend.example" -keyout server.key -out server.csr 2>/dev/null
   printf 'subjectAltName=DNS:app-backend.example,DNS:relay-gateway.example\nextendedKeyUsage=serverAuth\n' > san.ext
   openssl x509 -req -in server.csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 3650 -extfile san.ext -out server.crt 2>/dev/null
   openssl pkcs12 -export -passout pass: -inkey server.key -in server.crt -out server.pfx
 fi
-if ! cmp -s "$state/ca.crt" /usr/local/share/ca-certificates/solrador-local-ca.crt; then
-  cp "$state/ca.crt" /usr/local/share/ca-certificates/solrador-local-ca.crt
+cafile=/usr/local/share/ca-certificates/solrador-local-ca-$(echo "$root" | md5sum | cut -c1-8).crt
+if ! cmp -s "$state/ca.crt" "$cafile"; then
+  cp "$state/ca.crt" "$cafile"
   update-ca-certificates >/dev/null 2>&1
 fi
 
