@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Security;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -14,17 +15,44 @@ using Xunit;
 
 namespace SolraDor.Tests
 {
-    public class LocalWsTunnelProxyTests : IDisposable
+    /// <summary>One proxy for the class: Linux keeps a closed listener's port a minute, and Start
+    /// has eleven to try.</summary>
+    public sealed class ProxyFixture : IDisposable
     {
-        private readonly LocalWsTunnelProxy proxy = new LocalWsTunnelProxy();
+        public readonly LocalWsTunnelProxy Proxy = new LocalWsTunnelProxy();
 
-        public LocalWsTunnelProxyTests()
+        public ProxyFixture()
         {
-            proxy.SetEdgeIps(new List<string> { "127.0.0.1" });
-            Assert.True(proxy.Start());
+            Proxy.SetEdgeIps(new List<string> { "127.0.0.1" });
+            Assert.True(Proxy.Start());
+            // Under Mono the pool's blocking connects hold the thread pool at first; dials made
+            // meanwhile can miss their timeouts, so the tests start once the pool is full.
+            DateTime end = DateTime.UtcNow.AddSeconds(30);
+            while (WarmPoolSize() < 16 && DateTime.UtcNow < end) Thread.Sleep(100);
         }
 
-        public void Dispose() { proxy.Stop(); }
+        public int WarmPoolSize()
+        {
+            object queue = typeof(LocalWsTunnelProxy).GetField("warmTlsQueue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Proxy);
+            return (int)queue.GetType().GetProperty("Count").GetValue(queue);
+        }
+
+        public void Dispose() { Proxy.Stop(); }
+    }
+
+    public class LocalWsTunnelProxyTests : IClassFixture<ProxyFixture>
+    {
+        private readonly ProxyFixture fixture;
+        private readonly LocalWsTunnelProxy proxy;
+
+        public LocalWsTunnelProxyTests(ProxyFixture fixture)
+        {
+            this.fixture = fixture;
+            proxy = fixture.Proxy;
+            proxy.SetRoutingMode(true, 0);
+            proxy.SetExtraDomains(null);
+            proxy.SetCdnOverride(null, "", false);
+        }
 
         private TcpClient Connect(string target, out string answer)
         {
@@ -72,6 +100,9 @@ namespace SolraDor.Tests
         [Fact]
         public void Connect_GoesThroughTheRelayToTheTargetAndBack()
         {
+            // The warm pool was filled from the ranked loopback edge.
+            Assert.True(fixture.WarmPoolSize() > 0);
+            Assert.Equal(new[] { "127.0.0.1" }, (string[])typeof(LocalWsTunnelProxy).GetField("rankedEdgeIps", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(proxy));
             using (new ReplyServer(8443, got => "echo:" + got))
             {
                 Assert.True(Tunnelled("tunnel-target.example:8443", () =>
