@@ -32,7 +32,8 @@ namespace SolraDor.Tests
 
         public void Dispose()
         {
-            if (!Ui.Run(() => form.IsDisposed)) Ui.Close(form);
+            // Read here, not on the UI thread: after the tray Exit its message loop is gone.
+            if (!form.IsDisposed) Ui.Close(form);
         }
 
         private bool Active { get { return Ui.Field<bool>(form, "isServiceRunning") && !Ui.Field<bool>(form, "isWorking"); } }
@@ -62,6 +63,15 @@ namespace SolraDor.Tests
         {
             if (control.StartsWith("menu")) Ui.MenuClick(form, control); else Ui.Click(form, control);
             Ui.WaitFor(() => Active, 120000);
+        }
+
+        /// <summary>Collects each status line as it is shown: every one is followed by an Invalidate,
+        /// and a poll can miss one that lasts a moment.</summary>
+        private List<string> StatusLines()
+        {
+            var seen = new List<string>();
+            Ui.Run(() => form.Invalidated += (s, e) => { if (!seen.Contains(Status)) seen.Add(Status); });
+            return seen;
         }
 
         [Fact]
@@ -104,9 +114,8 @@ namespace SolraDor.Tests
         public void StartConnection_WithNoReply_RacesTheOtherPresetsAndReappliesTheChosenOne()
         {
             Ui.Run(() => Ui.Field<ProfileSelectorGrid>(form, "profileGrid").SelectedIndex = 0);
-            var seen = new List<string>();
-            Ui.Click(form, "btnMainAction");
-            Ui.WaitFor(() => { if (!seen.Contains(Status)) seen.Add(Status); return Active; }, 120000);
+            List<string> seen = StatusLines();
+            StartAndWait();
 
             Assert.Contains("No reply • Trying Alternative...", seen);
             Assert.Equal(0, Ui.Run(() => Ui.Field<ProfileSelectorGrid>(form, "profileGrid").SelectedIndex));
@@ -180,7 +189,7 @@ namespace SolraDor.Tests
             int port = ProxyPort;
             Assert.Equal(Tuple.Create(3, "127.0.0.1:" + port), SystemProxy());
             Ui.MenuClick(form, "menuExit");
-            Ui.WaitFor(() => form.IsDisposed || !form.Visible, 10000);
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => form.IsDisposed, 10000));
             Assert.False(Listening(port));
             Assert.Equal(Tuple.Create(1, ""), SystemProxy());
         }

@@ -102,8 +102,7 @@ namespace SolraDor.Tests
                 using (Backend.Manifest(m => m["version"] = "9.1.0"))
                 {
                     Launch(exe, "");
-                    WaitFor(() => VisibleWindow() != "", 30000);
-                    Assert.True(WindowOnScreen());
+                    WaitFor(() => VisibleWindow() != "" && WindowOnScreen(), 30000);
                     Thread.Sleep(4000);
                     string[] geometry = Shell("xdotool", "getwindowgeometry --shell " + VisibleWindow()).Split('\n');
                     int x = int.Parse(geometry.First(l => l.StartsWith("X=")).Substring(2));
