@@ -1340,8 +1340,9 @@ namespace SolraDor
             lastEngineBlocked = false;
             string rawArgs = GetSelectedEngineArgs(selectedIdx);
             // Strip the local-tunnel token "__TUNNEL__" from the profile arguments and
-            // fall back to -6 when nothing else remains.
-            bool lwsShouldRun = true;
+            // fall back to -6 when nothing else remains. The tunnel runs for profiles holding the
+            // token, and for all of them when the engine file is missing.
+            bool lwsShouldRun = Regex.IsMatch(rawArgs, @"\b__TUNNEL__\b", RegexOptions.IgnoreCase) || !File.Exists(Path.Combine(engineDir, ENGINE_EXE));
             string engineArgs = Regex.Replace(rawArgs, @"\b__TUNNEL__\b", "", RegexOptions.IgnoreCase);
             engineArgs = Regex.Replace(engineArgs, @"\s+", " ").Trim();
             if (string.IsNullOrWhiteSpace(engineArgs)) engineArgs = "-6";

@@ -124,6 +124,26 @@ namespace SolraDor.Tests
         }
 
         [Fact]
+        public void StartConnection_WithAnEngineThatDoesNotLoad_SwitchesToRelayMode()
+        {
+            string engine = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SolraDor", "SolraDorEngine.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(engine));
+            File.WriteAllText(engine, "");
+            try
+            {
+                Ui.Run(() => Ui.Field<ProfileSelectorGrid>(form, "profileGrid").SelectedIndex = 0);
+                List<string> seen = StatusLines();
+                StartAndWait();
+
+                Assert.Contains("Driver blocked • Verifying relay mode...", seen);
+                Assert.Equal(3, Ui.Run(() => Ui.Field<ProfileSelectorGrid>(form, "profileGrid").SelectedIndex));
+                Assert.Equal(3, Prefs.Get("ProfileIndex"));
+                Assert.True(Listening(ProxyPort));
+            }
+            finally { File.Delete(engine); }
+        }
+
+        [Fact]
         public void StartConnection_WithTheTogglesOff_RemovesTheHostsLinesAndTheCdnOverride()
         {
             File.WriteAllText(Ui.HostsPath, "127.0.0.1 localhost\n# SolraDor\n127.0.0.1 tr.rbxcdn.com\n");
