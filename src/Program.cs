@@ -974,6 +974,7 @@ namespace SolraDor
                 catch
                 {
                     try { if (File.Exists(tempNewExe)) File.Delete(tempNewExe); } catch { }
+                    try { if (!File.Exists(currentExe) && File.Exists(oldExe)) File.Move(oldExe, currentExe); } catch { }
                     return false;
                 }
             });
