@@ -1607,7 +1607,6 @@ namespace SolraDor
             RefreshServiceStatus(false);
             btnMainAction.Enabled = true;
             btnStopService.Enabled = true;
-            SendTelemetryPing("stop");
         }
 
         private static void RunNetshHidden(string arguments)
