@@ -84,11 +84,11 @@ namespace SolraDor
                 }
             }
 
-            StringFormat sf = new StringFormat
+            using (StringFormat sf = new StringFormat
             {
                 Alignment = StringAlignment.Center,
                 LineAlignment = StringAlignment.Center
-            };
+            })
             using (Font f = UiUtils.PxFont("Segoe UI Semibold", LogicalFontPx, FontStyle.Bold))
             using (SolidBrush tb = new SolidBrush(Enabled ? TextColor : Color.FromArgb(115, 115, 125)))
             {
@@ -187,17 +187,17 @@ namespace SolraDor
             using (SolidBrush labelBrush = new SolidBrush(isHovered ? Color.FromArgb(235, 235, 242) : Color.FromArgb(185, 185, 198)))
             using (SolidBrush hintBrush = new SolidBrush(Color.FromArgb(105, 105, 118)))
             {
-                StringFormat sfL = new StringFormat { LineAlignment = StringAlignment.Center };
                 // The label starts at 24, just past the box, and its width leaves 130 units at the
                 // right side for the hint.
-                g.DrawString(LabelText, labelFont, labelBrush, new RectangleF(UiUtils.SF(24f), 0, Width - UiUtils.SF(130f), Height), sfL);
+                using (StringFormat sfL = new StringFormat { LineAlignment = StringAlignment.Center })
+                    g.DrawString(LabelText, labelFont, labelBrush, new RectangleF(UiUtils.SF(24f), 0, Width - UiUtils.SF(130f), Height), sfL);
 
                 // The hint is skipped for null or empty text. Otherwise it is right-aligned 2
                 // units in from the right edge, over the full row width.
                 if (!string.IsNullOrEmpty(HintText))
                 {
-                    StringFormat sfH = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center };
-                    g.DrawString(HintText, hintFont, hintBrush, new RectangleF(0, 0, Width - UiUtils.SF(2f), Height), sfH);
+                    using (StringFormat sfH = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center })
+                        g.DrawString(HintText, hintFont, hintBrush, new RectangleF(0, 0, Width - UiUtils.SF(2f), Height), sfH);
                 }
             }
         }

@@ -177,7 +177,7 @@ namespace SolraDor
 
             // NoWrap together with ellipsis trimming keeps a long Title or Subtitle on one line,
             // cut with an ellipsis instead of running under the switch.
-            StringFormat ellipsisFormat = new StringFormat() { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
+            using (StringFormat ellipsisFormat = new StringFormat() { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
             using (Font titleFont = UiUtils.PxFont("Segoe UI Semibold", 13.6f, FontStyle.Bold))
             using (Font descFont = UiUtils.PxFont("Segoe UI", 11.3f, FontStyle.Regular))
             using (SolidBrush titleBrush = new SolidBrush(Color.FromArgb(250, 250, 252)))

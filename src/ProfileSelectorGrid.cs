@@ -102,7 +102,7 @@ namespace SolraDor
                 Loc.Pick("Tam tünel", "Full tunnel"),
                 Loc.Pick("Tam tünel • en dayanıklı", "Full tunnel • most resilient")
             };
-            StringFormat ellipsisFormat = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
+            using (StringFormat ellipsisFormat = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
             using (Font titleFont = UiUtils.PxFont("Segoe UI Semibold", 12.6f, FontStyle.Bold))
             using (Font hintFont = UiUtils.PxFont("Segoe UI", 10.3f, FontStyle.Regular))
             using (Font markFont = UiUtils.PxFont("Segoe UI Semibold", 8.6f, FontStyle.Bold))

@@ -1147,8 +1147,7 @@ namespace SolraDor
 
             string statusTitle = isWorking ? Loc.Pick("Ayarlar Uygulanıyor...", "Applying Settings...") : isServiceRunning ? Loc.Pick("Bağlantı Aktif", "Connection Active") : Loc.Pick("Bağlantı Kapalı", "Connection Idle");
             float maxStatusWidth = (isServiceRunning && !isWorking) ? UiUtils.SF(278f) : UiUtils.SF(348f);
-            StringFormat ellipsisFormat = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
-
+            using (StringFormat ellipsisFormat = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
             using (Font statusTitleFont = UiUtils.PxFont("Segoe UI Semibold", 14.6f, FontStyle.Bold))
             using (Font descFont = UiUtils.PxFont("Segoe UI", 11.3f, FontStyle.Regular))
             using (Font latencyFont = UiUtils.PxFont("Segoe UI Semibold", 10.3f, FontStyle.Bold))
@@ -1180,8 +1179,8 @@ namespace SolraDor
                 if (!string.IsNullOrWhiteSpace(rawIspName))
                 {
                     string ispText = Loc.Pick("Ağ: ", "ISP: ") + rawIspName;
-                    StringFormat rFormat = new StringFormat { Alignment = StringAlignment.Far, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
-                    g.DrawString(ispText, ispFont, ispBrush, new RectangleF(UiUtils.SF(190f), UiUtils.SF(170f), UiUtils.SF(246f), UiUtils.SF(18f)), rFormat);
+                    using (StringFormat rFormat = new StringFormat { Alignment = StringAlignment.Far, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
+                        g.DrawString(ispText, ispFont, ispBrush, new RectangleF(UiUtils.SF(190f), UiUtils.SF(170f), UiUtils.SF(246f), UiUtils.SF(18f)), rFormat);
                 }
             }
 
@@ -1201,8 +1200,8 @@ namespace SolraDor
 
                 using (SolidBrush footerBrush = new SolidBrush(footerColor))
                 {
-                    StringFormat cFormat = new StringFormat { Alignment = StringAlignment.Center };
-                    g.DrawString(footerText, footerFont, footerBrush, new RectangleF(0, UiUtils.SF(562f), this.Width, UiUtils.SF(22f)), cFormat);
+                    using (StringFormat cFormat = new StringFormat { Alignment = StringAlignment.Center })
+                        g.DrawString(footerText, footerFont, footerBrush, new RectangleF(0, UiUtils.SF(562f), this.Width, UiUtils.SF(22f)), cFormat);
                 }
             }
         }

@@ -57,7 +57,7 @@ namespace SolraDor
             float r = UiUtils.SF(5f);
             if (kind == 3)
             {
-                StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
                 using (Font f = UiUtils.PxFont("Segoe UI Semibold", 10.6f, FontStyle.Bold))
                 using (SolidBrush tb = new SolidBrush(glyph))
                 {
@@ -116,7 +116,7 @@ namespace SolraDor
             {
                 g.FillPath(b, p);
             }
-            StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+            using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
             using (Font f = UiUtils.PxFont("Segoe UI Semibold", 10.3f, FontStyle.Bold))
             using (SolidBrush tb = new SolidBrush(Enabled ? Color.FromArgb(9, 9, 12) : Color.FromArgb(115, 115, 125)))
             {
