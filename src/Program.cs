@@ -1342,7 +1342,8 @@ namespace SolraDor
             // Strip the local-tunnel token "__TUNNEL__" from the profile arguments and
             // fall back to -6 when nothing else remains. The tunnel runs for profiles holding the
             // token, and for all of them when the engine file is missing.
-            bool lwsShouldRun = Regex.IsMatch(rawArgs, @"\b__TUNNEL__\b", RegexOptions.IgnoreCase) || !File.Exists(Path.Combine(engineDir, ENGINE_EXE));
+            string exePath = Path.Combine(engineDir, ENGINE_EXE);
+            bool lwsShouldRun = Regex.IsMatch(rawArgs, @"\b__TUNNEL__\b", RegexOptions.IgnoreCase) || !File.Exists(exePath);
             string engineArgs = Regex.Replace(rawArgs, @"\b__TUNNEL__\b", "", RegexOptions.IgnoreCase);
             engineArgs = Regex.Replace(engineArgs, @"\s+", " ").Trim();
             if (string.IsNullOrWhiteSpace(engineArgs)) engineArgs = "-6";
@@ -1357,7 +1358,6 @@ namespace SolraDor
             foreach (var p in Process.GetProcessesByName("SolraDorEngine")) { try { p.Kill(); } catch { } }
             RemoveQuicBlockRule();
 
-            string exePath = Path.Combine(engineDir, ENGINE_EXE);
             if (!lwsShouldRun && File.Exists(exePath))
             {
                 string binPathArg = string.Format("\\\"{0}\\\" {1}", exePath, engineArgs);
