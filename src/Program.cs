@@ -600,10 +600,10 @@ namespace SolraDor
         {
             try
             {
-                string ipJson = null;
+                string ispJson = null;
                 try
                 {
-                    ipJson = await Task.Run(() =>
+                    ispJson = await Task.Run(() =>
                     {
                         try
                         {
@@ -621,11 +621,11 @@ namespace SolraDor
                 }
                 catch { }
 
-                if (!string.IsNullOrWhiteSpace(ipJson))
+                if (!string.IsNullOrWhiteSpace(ispJson))
                 {
                     try
                     {
-                        var ispMatch = Regex.Match(ipJson, @"""isp""\s*:\s*""([^""]+)""");
+                        var ispMatch = Regex.Match(ispJson, @"""isp""\s*:\s*""([^""]+)""");
                         if (ispMatch.Success)
                         {
                             string cleanName = ispMatch.Groups[1].Value.Trim();
@@ -636,7 +636,7 @@ namespace SolraDor
 
                         // Optional server-assigned default profile. We hint it to the user but
                         // never override a saved preference or an active session.
-                        var recoMatch = Regex.Match(ipJson, @"""recommendedProfile""\s*:\s*(\d+)");
+                        var recoMatch = Regex.Match(ispJson, @"""recommendedProfile""\s*:\s*(\d+)");
                         if (recoMatch.Success)
                         {
                             int reco = Convert.ToInt32(recoMatch.Groups[1].Value);
@@ -1074,9 +1074,9 @@ namespace SolraDor
                 new PointF(centerX + UiUtils.SF(4.6f), centerY - UiUtils.SF(1.0f)),
                 new PointF(centerX + UiUtils.SF(0.4f), centerY - UiUtils.SF(1.0f))
             };
-            using (SolidBrush clipBrush = new SolidBrush(Color.FromArgb(255, 115, 15)))
+            using (SolidBrush boltBrush = new SolidBrush(Color.FromArgb(255, 115, 15)))
             {
-                g.FillPolygon(clipBrush, boltPts);
+                g.FillPolygon(boltBrush, boltPts);
             }
 
             using (Font titleFont = UiUtils.PxFont("Segoe UI", 20f, FontStyle.Bold))
@@ -1153,16 +1153,16 @@ namespace SolraDor
             using (Font latencyFont = UiUtils.PxFont("Segoe UI Semibold", 10.3f, FontStyle.Bold))
             using (SolidBrush statusTitleBrush = new SolidBrush(Color.FromArgb(250, 250, 252)))
             using (SolidBrush descBrush = new SolidBrush(Color.FromArgb(148, 148, 160)))
-            using (SolidBrush ltBrush = new SolidBrush(lastLatencyMs > 0 ? Color.FromArgb(16, 185, 129) : Color.FromArgb(135, 135, 148)))
+            using (SolidBrush latencyBrush = new SolidBrush(lastLatencyMs > 0 ? Color.FromArgb(16, 185, 129) : Color.FromArgb(135, 135, 148)))
             {
                 g.DrawString(statusTitle, statusTitleFont, statusTitleBrush, new PointF(UiUtils.SF(70f), UiUtils.SF(93f)));
 
                 if (isServiceRunning && !isWorking)
                 {
                     string engineType = tunnelProxy.IsRunning ? Loc.Pick("TÜNEL", "TUNNEL") : "DPI";
-                    string ltText = lastLatencyMs > 0 ? string.Format("{0} • {1} ms", engineType, lastLatencyMs) : engineType;
+                    string latencyText = lastLatencyMs > 0 ? string.Format("{0} • {1} ms", engineType, lastLatencyMs) : engineType;
                     SizeF titleSize = g.MeasureString(statusTitle, statusTitleFont);
-                    g.DrawString(ltText, latencyFont, ltBrush, new PointF(UiUtils.SF(70f) + titleSize.Width + UiUtils.SF(4f), UiUtils.SF(97f)));
+                    g.DrawString(latencyText, latencyFont, latencyBrush, new PointF(UiUtils.SF(70f) + titleSize.Width + UiUtils.SF(4f), UiUtils.SF(97f)));
                 }
 
                 g.DrawString(statusDetailText, descFont, descBrush, new RectangleF(UiUtils.SF(70f), UiUtils.SF(118f), maxStatusWidth, UiUtils.SF(20f)), ellipsisFormat);
@@ -1375,10 +1375,10 @@ namespace SolraDor
 
             if (lwsShouldRun && !stopRequested)
             {
-                int tunelTypeIndex = (selectedIdx == 1) ? 1 : 0;
-                int relayLevel = (selectedIdx == 2 || selectedIdx == 3) ? 2 : 0;
+                int preferredEdgeOffset = (selectedIdx == 1) ? 1 : 0;
+                int routingStrategy = (selectedIdx == 2 || selectedIdx == 3) ? 2 : 0;
                 tunnelProxy.SetExtraDomains(this.extraTunnelDomains);
-                tunnelProxy.SetRoutingMode(true, tunelTypeIndex, relayLevel);
+                tunnelProxy.SetRoutingMode(true, preferredEdgeOffset, routingStrategy);
                 if (tunnelProxy.IsRunning || tunnelProxy.Start())
                 {
                     SystemProxyManager.ApplyLocalProxy(tunnelProxy.Port, tunnelProxy.PacRevision, false, extraTunnelDomains);
