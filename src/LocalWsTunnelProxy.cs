@@ -961,7 +961,7 @@ namespace SolraDor
 
             if (!skipPassiveRstGuard)
             {
-                System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
+                Stopwatch sw = Stopwatch.StartNew();
                 while (sw.ElapsedMilliseconds < 25 && total < peekBuf.Length - 4096)
                 {
                     int rem = (int)(25 - sw.ElapsedMilliseconds);
@@ -1505,7 +1505,7 @@ namespace SolraDor
            the host is marked for the tunnel. */
         private void BridgeStreamsMonitored(TcpClient c1, NetworkStream s1, TcpClient c2, NetworkStream s2, string targetHost, string ipKey)
         {
-            System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
+            Stopwatch sw = Stopwatch.StartNew();
             long downBytes = 0; long upBytes = 0; int remoteFault = 0;
 
             Task down = Task.Run(delegate

@@ -804,14 +804,14 @@ namespace SolraDor
                 if (!string.IsNullOrWhiteSpace(manifest.dohLookupDomain))
                 {
                     string safeDomain = manifest.dohLookupDomain.Trim().ToLowerInvariant();
-                    if (System.Text.RegularExpressions.Regex.IsMatch(safeDomain, @"^[a-z0-9\.\-]+$"))
+                    if (Regex.IsMatch(safeDomain, @"^[a-z0-9\.\-]+$"))
                         dohLookupDomain = safeDomain;
                 }
 
                 if (!string.IsNullOrWhiteSpace(manifest.fallbackCdnIp))
                 {
                     string safeIp = manifest.fallbackCdnIp.Trim();
-                    if (System.Text.RegularExpressions.Regex.IsMatch(safeIp, @"^\d{1,3}(\.\d{1,3}){3}$"))
+                    if (Regex.IsMatch(safeIp, @"^\d{1,3}(\.\d{1,3}){3}$"))
                         fallbackCdnIp = safeIp;
                 }
 
@@ -823,7 +823,7 @@ namespace SolraDor
                         if (!string.IsNullOrWhiteSpace(d))
                         {
                             string safeD = d.Trim().ToLowerInvariant();
-                            if (System.Text.RegularExpressions.Regex.IsMatch(safeD, @"^[a-z0-9\.\-]+$"))
+                            if (Regex.IsMatch(safeD, @"^[a-z0-9\.\-]+$"))
                                 newDomains.Add(safeD);
                         }
                     }
@@ -838,7 +838,7 @@ namespace SolraDor
                         if (!string.IsNullOrWhiteSpace(d))
                         {
                             string safeD = d.Trim().ToLowerInvariant().TrimStart('.');
-                            if (System.Text.RegularExpressions.Regex.IsMatch(safeD, @"^[a-z0-9\.\-]+$"))
+                            if (Regex.IsMatch(safeD, @"^[a-z0-9\.\-]+$"))
                                 safeExtra.Add(safeD);
                         }
                     }
@@ -899,7 +899,7 @@ namespace SolraDor
 
         private string NormalizeVersion(string v)
         {
-            string clean = System.Text.RegularExpressions.Regex.Replace(v ?? "1.0.0", @"[^0-9\.]", "");
+            string clean = Regex.Replace(v ?? "1.0.0", @"[^0-9\.]", "");
             string[] parts = clean.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 1) return parts[0] + ".0.0";
             if (parts.Length == 2) return parts[0] + "." + parts[1] + ".0";
@@ -916,7 +916,7 @@ namespace SolraDor
             }
 
             string expectedHash = (latestManifest.sha256 ?? "").Trim();
-            if (!System.Text.RegularExpressions.Regex.IsMatch(expectedHash, @"^[a-fA-F0-9]{64}$"))
+            if (!Regex.IsMatch(expectedHash, @"^[a-fA-F0-9]{64}$"))
             {
                 MessageBox.Show(Loc.Pick("Güncelleme paketi imzası (SHA-256) doğrulanamadı.", "Could not verify update package SHA-256 signature."), "SolraDor", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
@@ -1644,7 +1644,7 @@ namespace SolraDor
             {
                 try
                 {
-                    System.Net.IPAddress[] addresses = System.Net.Dns.GetHostAddresses(domain.Trim());
+                    IPAddress[] addresses = Dns.GetHostAddresses(domain.Trim());
                     for (int i = 0; i < addresses.Length; i++)
                     {
                         if (addresses[i].AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
@@ -1670,7 +1670,7 @@ namespace SolraDor
             {
                 try
                 {
-                    using (System.Net.WebClient wc = new System.Net.WebClient())
+                    using (WebClient wc = new WebClient())
                     {
                         wc.Proxy = null;
                         wc.Headers.Add("Accept", "application/dns-json");
