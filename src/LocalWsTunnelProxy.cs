@@ -1174,7 +1174,7 @@ namespace SolraDor
                 "Sec-WebSocket-Key: {2}\r\n" +
                 "Sec-WebSocket-Version: 13\r\n" +
                 "User-Agent: SolraDor/{3}\r\n\r\n",
-                Uri.EscapeDataString(targetHost), portQuery, key, "1.8.2");
+                Uri.EscapeDataString(targetHost), portQuery, key, MainForm.APP_VERSION);
             byte[] reqBytes = Encoding.ASCII.GetBytes(req);
             ssl.Write(reqBytes, 0, reqBytes.Length);
 
