@@ -427,13 +427,12 @@ namespace SolraDor
                     tcp.EndConnect(ar);
                     ssl = new SslStream(tcp.GetStream(), false);
                     ssl.AuthenticateAsClient("relay-gateway.example", null, System.Security.Authentication.SslProtocols.Tls12, false);
-                    WarmTlsEntry entry = new WarmTlsEntry
+                    return new WarmTlsEntry
                     {
                         Tcp = tcp,
                         Ssl = ssl,
                         CreatedTicks = DateTime.UtcNow.Ticks
                     };
-                    return entry;
                 }
                 catch
                 {
@@ -486,8 +485,7 @@ namespace SolraDor
                     captured.NoDelay = true;
                     captured.ReceiveBufferSize = 262144;
                     captured.SendBufferSize = 262144;
-                    TcpClient socketToHandle = captured;
-                    Task.Run(() => HandleClient(socketToHandle));
+                    Task.Run(() => HandleClient(captured));
                 }
                 catch
                 {
@@ -1425,7 +1423,7 @@ namespace SolraDor
                         byte b1 = wsAccum[parsed + 1];
                         int opcode = b0 & 0x0F;
                         bool masked = (b1 & 0x80) != 0;
-                        long pLen = (long)(b1 & 0x7F);
+                        long pLen = b1 & 0x7F;
                         int hdrPos = 2;
 
                         if (pLen == 126)
