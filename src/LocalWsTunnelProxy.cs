@@ -275,7 +275,7 @@ namespace SolraDor
 
         private async Task KeepWarmPoolLoopAsync()
         {
-            TimeSpan idleHardTicks = TimeSpan.FromSeconds(45);  /* pool-side discard */
+            TimeSpan maxAge = TimeSpan.FromSeconds(45);  /* pool-side discard */
             while (running)
             {
                 await Task.Delay(18000).ConfigureAwait(false);
@@ -294,7 +294,7 @@ namespace SolraDor
                         if (!warmTlsQueue.TryDequeue(out e)) break;
                         bool keep = false;
                         if (e != null && e.Tcp != null && e.Ssl != null
-                            && now - e.CreatedTicks < idleHardTicks.Ticks
+                            && now - e.CreatedTicks < maxAge.Ticks
                             && e.Tcp.Connected)
                         {
                             try
@@ -1194,8 +1194,8 @@ namespace SolraDor
 
         private void HandleWsTunnelConnect(TcpClient localClient, NetworkStream localStream, string targetHost, int targetPort, byte[] extraBuf, int extraOffset, int extraLen, bool alreadySentConnectOk)
         {
-            int respReadEmbedded = 0;
-            int respEndEmbedded = -1;
+            int respRead = 0;
+            int respEnd = -1;
             TcpClient wsTcp = null;
             SslStream wsSsl = null;
             byte[] respBuf = new byte[4096];
@@ -1208,7 +1208,7 @@ namespace SolraDor
                 {
                     try
                     {
-                        if (TryUpgradeWsStream(warmEntry.Ssl, targetHost, targetPort, respBuf, out respReadEmbedded, out respEndEmbedded))
+                        if (TryUpgradeWsStream(warmEntry.Ssl, targetHost, targetPort, respBuf, out respRead, out respEnd))
                         {
                             wsTcp = warmEntry.Tcp;
                             wsSsl = warmEntry.Ssl;
@@ -1259,7 +1259,7 @@ namespace SolraDor
                             sslCandidate = new SslStream(tcp.GetStream(), false);
                             sslCandidate.AuthenticateAsClient("relay-gateway.example", null, System.Security.Authentication.SslProtocols.Tls12, false);
 
-                            if (TryUpgradeWsStream(sslCandidate, targetHost, targetPort, respBuf, out respReadEmbedded, out respEndEmbedded))
+                            if (TryUpgradeWsStream(sslCandidate, targetHost, targetPort, respBuf, out respRead, out respEnd))
                             {
                                 wsTcp = tcp;
                                 wsSsl = sslCandidate;
@@ -1279,7 +1279,7 @@ namespace SolraDor
                     }
                 }
 
-                if (wsTcp == null || wsSsl == null || respEndEmbedded < 0)
+                if (wsTcp == null || wsSsl == null || respEnd < 0)
                 {
                     if (!alreadySentConnectOk) SendErrorAndClose(localClient, localStream, "502 Bad Gateway");
                     else { try { localClient.Close(); } catch { } }
@@ -1299,8 +1299,8 @@ namespace SolraDor
                 {
                     if (extraLen > 0) WriteMaskedWsFrameFast(wsSsl, wsWriteLock, 0x02, extraBuf, extraOffset, extraLen, scratchFrame);
 
-                    int leftoverOffset = respEndEmbedded + 4;
-                    int leftoverLen = respReadEmbedded - leftoverOffset;
+                    int leftoverOffset = respEnd + 4;
+                    int leftoverLen = respRead - leftoverOffset;
 
                     Task wsToLocalTask = Task.Run(delegate()
                     {
