@@ -144,7 +144,7 @@ namespace SolraDor
                 }
                 else
                 {
-                    PointF[] cube = new PointF[] {
+                    PointF[] shield = new PointF[] {
                         new PointF(UiUtils.SF(32f), UiUtils.SF(20f)),
                         new PointF(UiUtils.SF(40f), UiUtils.SF(23f)),
                         new PointF(UiUtils.SF(40f), UiUtils.SF(31f)),
@@ -152,7 +152,7 @@ namespace SolraDor
                         new PointF(UiUtils.SF(24f), UiUtils.SF(31f)),
                         new PointF(UiUtils.SF(24f), UiUtils.SF(23f))
                     };
-                    g.DrawPolygon(ip, cube);
+                    g.DrawPolygon(ip, shield);
                     g.DrawLines(ip, new PointF[] {
                         new PointF(UiUtils.SF(29f), UiUtils.SF(30f)),
                         new PointF(UiUtils.SF(31.5f), UiUtils.SF(33f)),
@@ -200,11 +200,11 @@ namespace SolraDor
             // The inset centers the thumb vertically and leaves the same gap at both ends. With
             // toggleH 22 and thumbSize 16, the inset is 3. The thumb then travels from toggleX + 3
             // to toggleX + 25, and at animProgress 0.5 it sits at toggleX + 14.
-            float kContentInset = (toggleH - thumbSize) / 2f;
-            float startX = toggleX + kContentInset;
-            float endX = toggleX + toggleW - thumbSize - kContentInset;
+            float thumbInset = (toggleH - thumbSize) / 2f;
+            float startX = toggleX + thumbInset;
+            float endX = toggleX + toggleW - thumbSize - thumbInset;
             float currentThumbX = startX + (endX - startX) * animProgress;
-            float thumbY = toggleY + kContentInset;
+            float thumbY = toggleY + thumbInset;
             using (SolidBrush b = new SolidBrush(Color.White))
             {
                 g.FillEllipse(b, currentThumbX, thumbY, thumbSize, thumbSize);
