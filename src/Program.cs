@@ -1358,7 +1358,7 @@ namespace SolraDor
             foreach (var p in Process.GetProcessesByName("SolraDorEngine")) { try { p.Kill(); } catch { } }
             RemoveQuicBlockRule();
 
-            if (!lwsShouldRun && File.Exists(exePath))
+            if (!lwsShouldRun)
             {
                 string binPathArg = string.Format("\\\"{0}\\\" {1}", exePath, engineArgs);
                 RunCommand("sc.exe", string.Format("create {0} binPath= \"{1}\" start= \"auto\" DisplayName= \"SolraDor Service\"", SERVICE_NAME, binPathArg));
